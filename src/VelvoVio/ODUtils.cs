@@ -32,7 +32,7 @@ namespace VelvoVio
                     sMethodResult = dpPivot.Value.IdentifyCorePoint(fEpsilonOD, iNPointsInDiskOD);
                     if (sMethodResult != "")
                         goto EndOfMethod;
-                    if (dpPivot.Value.m_DataPointType == DataPointTypeEnum.Core)
+                    if (dpPivot.Value.m_DataPointType == DataPointTypeEnum.CorePoint)
                         hsCorePointsCandidates.Add(dpPivot.Key);
                 }
                 // Border points can only be found once every core point is known, so this second

@@ -147,7 +147,7 @@ namespace VelvoVio
             try
             {
                 Console.WriteLine("Loading data ...");
-                string dataDir = @"C:\PatternRecognitionWork\Hybrid Modeling Data Services_Anomaly Pattern Discovery\Notebooks\data\";
+                string dataDir = Environment.GetEnvironmentVariable("PATTERN_DATA_DIR") ?? @"C:\PatternRecognitionWork\Hybrid Modeling Data Services_Anomaly Pattern Discovery\Notebooks\data\";
                 string[] data = File.ReadLines(Path.Combine(dataDir, dataFileName)).ToArray();
                 string[] dataLines;
                 List<double> tag104 = new List<double>();
@@ -314,8 +314,8 @@ namespace VelvoVio
             // all but last of the window
             int endOfWindow = windowSize - 1;
             int endIdx = 0;
-            double windowDeltaFirst = S1[endIdx];
-            double windowDeltaSecond = S2[endIdx];
+            double windowDeltaFirst = S1[endOfWindow];
+            double windowDeltaSecond = S2[endOfWindow];
 
             while (true)
             {
@@ -340,9 +340,9 @@ namespace VelvoVio
                     endOfWindow--;
                 }
 
-                // do window deltas
-                windowDeltaFirst = S1[endIdx + endOfWindow] - S1[endIdx];
-                windowDeltaSecond = S2[endIdx + endOfWindow] - S2[endIdx];
+                // do window deltas: the sums from endIdx to endIdx + endOfWindow
+                windowDeltaFirst = S1[endIdx + endOfWindow] - S1[endIdx - 1];
+                windowDeltaSecond = S2[endIdx + endOfWindow] - S2[endIdx - 1];
             }
 
             return std;
@@ -369,10 +369,9 @@ namespace VelvoVio
         private static void ExcludeTsZone(ref List<double> distances, int m, int index)
         {
             // The zone reaches a quarter of the query length each side; with m = 40 and index 100
-            // it masks 96 to 104. Index 0 is never masked because start is at least 1.
-            var start = Math.Max(index - m / 4, 1); //start of the exclusion zone
-            // The end is capped at Count - m, so entries in the last m positions are not masked.
-            var end = Math.Min(index + m / 4, distances.Count - m);    // end of the exclusion zone
+            // it masks 90 to 110, clipped to the list.
+            var start = Math.Max(index - m / 4, 0); //start of the exclusion zone
+            var end = Math.Min(index + m / 4, distances.Count - 1);    // end of the exclusion zone
             for (int i = start; i <= end; i++)
             {
                 distances[i] = double.NaN;

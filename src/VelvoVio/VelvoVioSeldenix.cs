@@ -159,9 +159,18 @@ namespace VelvoVio
             sSeriesAlphabet = sbAlpha.ToString();
         }
 
+        /// <summary>
+        /// Adds to each raw value an offset from rand, uniform between minus and plus half the
+        /// series' standard deviation.
+        /// </summary>
         public void GenerateRandomNoise(List<double> lstRawData, out List<double> lstNoisyData)
         {
             lstNoisyData = new List<double>();
+            double dHalfStd = GetStandardDeviation(lstRawData) / 2;
+            foreach (double dRaw in lstRawData)
+            {
+                lstNoisyData.Add(dRaw + (rand.NextDouble() * 2 - 1) * dHalfStd);
+            }
         }
 
         /// <summary>

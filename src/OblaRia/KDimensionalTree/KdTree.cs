@@ -69,7 +69,15 @@ namespace OblaRia.KDimensionalTree
             int axis = _points.Count / 2;
             var pivot = _points[axis];
 
-
+            // The pivot becomes the root, then every other point goes in through InsertNode,
+            // which also puts each point in _points once.
+            List<DataPointWrapper> lstSorted = _points;
+            _points = new List<DataPointWrapper>();
+            InsertNode(pivot.Point);
+            foreach (var item in lstSorted.Where(i => i != pivot))
+            {
+                InsertNode(item.Point);
+            }
         }
 
         public void InsertNode(DataPoint point)
@@ -267,7 +275,7 @@ namespace OblaRia.KDimensionalTree
 
         /// <summary>
         /// Collects CaseIDs of points strictly within dEps, skipping any node with the same
-        /// coordinates as the query and the whole subtree below it.
+        /// coordinates as the query but not the subtree below it.
         /// </summary>
         private void RangeQuery(KdNode root, DataPointWrapper query, double dEps, ref IList<int> rangePoints)
         {
@@ -277,17 +285,8 @@ namespace OblaRia.KDimensionalTree
             {
                 return;
             }
-            else if (ArePointsEqual(root.Data, query.Point))
-            {
-                return;
-            }
-            // Check if the bounding box is in range
-            else if (DistanceToBoundingBox(root, query.Point) > dEps)
-            {
-                return;
-            }
             // Point is in range
-            else if (DistanceBetweenPoints(root.Data, query.Point) < dEps && !rangePoints.Contains(root.Data.CaseID))
+            else if (!ArePointsEqual(root.Data, query.Point) && DistanceBetweenPoints(root.Data, query.Point) < dEps && !rangePoints.Contains(root.Data.CaseID))
             {
                 rangePoints.Add(root.Data.CaseID);
             }
@@ -303,16 +302,18 @@ namespace OblaRia.KDimensionalTree
                 direction = false;
             }
 
+            // The near side is always searched; the side beyond the split only when the split
+            // lies within dEps of the query.
             if (direction == true)
             {
-                if (root.RightNode != null)
+                if (root.RightNode != null && DistanceToBoundingBox(root, query.Point) <= dEps)
                     RangeQuery(root.RightNode, query, dEps, ref rangePoints);
                 if (root.LeftNode != null)
                     RangeQuery(root.LeftNode, query, dEps, ref rangePoints);
             }
             else
             {
-                if (root.LeftNode != null)
+                if (root.LeftNode != null && DistanceToBoundingBox(root, query.Point) <= dEps)
                     RangeQuery(root.LeftNode, query, dEps, ref rangePoints);
                 if (root.RightNode != null)
                     RangeQuery(root.RightNode, query, dEps, ref rangePoints);

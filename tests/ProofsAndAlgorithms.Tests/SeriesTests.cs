@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using VelvoVio;
+using Xunit;
+
+namespace ProofsAndAlgorithms.Tests
+{
+    public class SeriesTests
+    {
+        // 500 rows that repeat one shape every 100 rows, with a little noise.
+        internal static List<double> RepeatedShape(int nSeed)
+        {
+            var xRandom = new Random(nSeed);
+            return Enumerable.Range(0, 500).Select(i =>
+                Math.Sin(2 * Math.PI * i / 100) + 0.5 * Math.Sin(2 * Math.PI * i / 25) + 0.05 * xRandom.NextDouble()).ToList();
+        }
+
+        [Fact]
+        public void GetTopKMotifsGivesEachOccurrenceOnceBeforeAnyOtherStart()
+        {
+            var lstData = RepeatedShape(1);
+            Assert.Equal("", VelvoVioPrilelio.CalculateDistanceProfile(lstData, lstData.slice(50, 40), out List<double> lstDistance));
+            Assert.Equal("", VelvoVioPrilelio.GetTopKMotifs(lstDistance, 6, 40, out List<int> lstStart, out _));
+            Assert.Equal(new[] { 150, 250, 350, 450 }, lstStart.Take(4).OrderBy(n => n));
+            Assert.Equal(6, lstStart.Distinct().Count());
+        }
+
+        [Fact]
+        public void RunTimeSeariesPatternSearchWorksInTheFolderOfPATTERN_DATA_DIR()
+        {
+            string sDir = Directory.CreateTempSubdirectory().FullName;
+            var lstRows = RepeatedShape(2).Zip(RepeatedShape(3), RepeatedShape(4)).Select(r => $"{r.First:R},{r.Second:R},{r.Third:R}");
+            File.WriteAllLines(Path.Combine(sDir, "data.csv"), lstRows.Prepend("tag104,tag105,tag101"));
+            Environment.SetEnvironmentVariable("PATTERN_DATA_DIR", sDir);
+
+            Assert.Equal("", VelvoVioPrilelio.RunTimeSeariesPatternSearch("data.csv", new[] { 50, 90 }, 4, out _, out _));
+
+            var lstMotif = File.ReadLines(Path.Combine(sDir, "motif104Idx.csv")).Skip(1).Take(4).Select(int.Parse);
+            Assert.Equal(new[] { 150, 250, 350, 450 }, lstMotif.OrderBy(n => n));
+        }
+
+        [Fact]
+        public void GenerateRandomNoiseStaysWithinHalfTheStandardDeviation()
+        {
+            var lstRaw = new List<double> { 1, 3, 5, 7, 9 };
+            new VelvoVioSeldenix().GenerateRandomNoise(lstRaw, out List<double> lstNoisy);
+            double dHalfStd = Math.Sqrt(10) / 2;
+            Assert.Equal(lstRaw.Count, lstNoisy.Count);
+            Assert.All(lstRaw.Zip(lstNoisy), p => Assert.InRange(p.Second - p.First, -dHalfStd, dHalfStd));
+            Assert.NotEqual(lstRaw, lstNoisy);
+        }
+
+        [Fact]
+        public void PrilelioFiltersRemoveSpikesAndMeasureSpread()
+        {
+            Assert.Equal(new double[] { 1, 1, 1, 0, 0, 0 }, VelvoVioPrilelio.ApplyMedianFilter(new double[] { 1, 9, 1, 1, 1, 1 }, 3));
+            // Full windows start at 0 to 3: over 1, 2, 3 the deviation is sqrt(2/3), over 2, 2, 2 it is 0.
+            Assert.Equal(new[] { 0.8165, 0.4714, 0.4714, 0 }, VelvoVioPrilelio.ApplyMovingStd(new double[] { 1, 2, 3, 2, 2, 2 }, 3).Take(4).Select(d => Math.Round(d, 4)));
+            Assert.Equal(new double[] { 10, -4, -1, -1 }, VelvoVioPrilelio.ApplyHarrDWTFilter(new double[] { 1, 2, 3, 4 }));
+        }
+
+        [Fact]
+        public void ConvertSeriesToAlphabetCodesRisesFallsAndFlats()
+        {
+            var xSeldenix = new VelvoVioSeldenix();
+            // Differences 1, 1, 1, 10, 0, -0.1, -1, -1, -1.
+            var lstRaw = new List<double> { 0, 1, 2, 3, 13, 13, 12.9, 11.9, 10.9, 9.9 };
+            xSeldenix.CalculatePivotPoints(lstRaw, false);
+            xSeldenix.ConvertSeriesToAlphabet(lstRaw, false, out string sAlphabet);
+            Assert.Equal("bbbaecddd", sAlphabet);
+        }
+
+        [Fact]
+        public void SeldenixRunLengthsMedianAndExpansion()
+        {
+            var xSeldenix = new VelvoVioSeldenix();
+            xSeldenix.CollectRepeatedLetters("aabbbc", out string sLetters, out List<int> lstCount);
+            Assert.Equal("bc", sLetters);
+            Assert.Equal(new[] { 2, 3 }, lstCount);
+
+            xSeldenix.MedianFilter(new List<double> { 1, 1, 9, 1, 1 }, 3, out List<double> lstFiltered);
+            Assert.Equal(new double[] { 1, 1, 1, 1, 1 }, lstFiltered);
+
+            xSeldenix.ExpandTimeSeriesData(new List<double> { 0, 1, 2 }, 2, out List<double> lstExpanded);
+            Assert.Equal(new[] { 0, 0.4, 0.8, 1.2, 1.6, 2 }, lstExpanded.Select(d => Math.Round(d, 10)));
+        }
+
+        [Fact]
+        public void DTWOfEqualSeriesIsZeroAndTheProfileFindsTheQuery()
+        {
+            var lstSeries = new List<double> { 0, 2, 1, 3, 2 };
+            Assert.Equal("", VelvoVioSeldenix.CalculateDTW(lstSeries, lstSeries, out double[,] aryDistances, out double dDistance));
+            Assert.Equal(0, dDistance);
+            Assert.Equal("", VelvoVioSeldenix.CalculateDTWTAM(aryDistances, out double dTAM));
+            Assert.Equal(0, dTAM);
+
+            var lstData = RepeatedShape(5).Take(60).ToList();
+            Assert.Equal("", VelvoVioSeldenix.CalculateDistanceProfileDTW(lstData, lstData.slice(20, 8), 1, out List<double> lstProfile));
+            Assert.Equal(20, lstProfile.IndexOf(lstProfile.Min()));
+        }
+    }
+}
