@@ -10,7 +10,7 @@ namespace ProofsAndAlgorithms.Tests
     public class PatternSearchTests
     {
         // Five flat hours, then four times: rise 10 h, flat 5 h, fall 10 h, flat 5 h.
-        internal static List<TagRawDataPoint> RepeatedShape()
+        private static List<TagRawDataPoint> RepeatedShape()
         {
             List<float> lstValue = Enumerable.Repeat(0f, 5).ToList();
             for (int nRepeat = 0; nRepeat < 4; nRepeat++)

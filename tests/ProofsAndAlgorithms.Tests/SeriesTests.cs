@@ -10,7 +10,7 @@ namespace ProofsAndAlgorithms.Tests
     public class SeriesTests
     {
         // 500 rows that repeat one shape every 100 rows, with a little noise.
-        internal static List<double> RepeatedShape(int nSeed)
+        private static List<double> RepeatedShape(int nSeed)
         {
             var xRandom = new Random(nSeed);
             return Enumerable.Range(0, 500).Select(i =>
