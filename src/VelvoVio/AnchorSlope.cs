@@ -118,10 +118,11 @@ namespace VelvoVio
                 float fSlopeMax = m_MaxValue * .95f;
                 float fSlopeMin = m_MinValue * .95f;
 
-                // The step uses only the positive bound. For example, a max of 23 gives a slope
-                // max of 21.85 and a step of 1.9, so the positive thresholds are 0, 0.95, 2.85 and
-                // so on up to 'Y'.
+                // Each side steps by its own bound. For example, a max of 23 gives a slope max of
+                // 21.85 and a step of 1.9, so the positive thresholds are 0, 0.95, 2.85 and so on
+                // up to 'Y'.
                 float fStepInSlopeSize = fSlopeMax / 11.5f;
+                float fNegativeStepInSlopeSize = -fSlopeMin / 11.5f;
 
                 int iASChar = (int)'M';
                 m_PositiveChar.Add((char)iASChar);
@@ -133,13 +134,13 @@ namespace VelvoVio
                     m_PositiveChar.Add((char)(iASChar + i));
                     m_PositiveValue.Add(m_PositiveValue[i - 1] + fStepInSlopeSize);
                 }
-                // The negative table goes from the scaled minimum upward in the same positive
-                // step, then ends at 0 with 'M'. It only reaches 0 smoothly when the bounds are
-                // symmetric. The list stays ascending for a binary search.
+                // The negative table goes from 'A' at the scaled minimum upward in the negative
+                // step to 'L' half a step below 0, then ends at 0 with 'M'. The list stays
+                // ascending for a binary search.
                 for (int i = 12; i >= 1; i--)
                 {
                     m_NegativeChar.Add((char)(iASChar - i));
-                    m_NegativeValue.Add(fSlopeMin + fStepInSlopeSize * (12 - i));
+                    m_NegativeValue.Add(fSlopeMin + fNegativeStepInSlopeSize * (12 - i));
                 }
                 m_NegativeChar.Add((char)iASChar);
                 m_NegativeValue.Add(0);

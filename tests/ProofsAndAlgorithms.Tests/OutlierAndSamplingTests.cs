@@ -18,6 +18,19 @@ namespace ProofsAndAlgorithms.Tests
                 lstXY.AddRange(new[] { (fCentre, fCentre), (fCentre + .5f, fCentre), (fCentre, fCentre + .5f), (fCentre + .5f, fCentre + .5f) });
             lstXY.Add((1.2f, 0f));
             lstXY.Add((10f, 10f));
+            return DataSetOf(lstXY);
+        }
+
+        // A 3 x 3 grid at spacing 1 from (1,1) to (3,3), the edge point (4.2,2) first or last, and the far points (9,9) and (-6,4).
+        private static LANRAVEXDataSet GridWithAnEdgePoint(bool bEdgeFirst)
+        {
+            var lstXY = Enumerable.Range(0, 9).Select(i => (1f + i / 3, 1f + i % 3)).Append((9f, 9f)).Append((-6f, 4f)).ToList();
+            lstXY.Insert(bEdgeFirst ? 0 : lstXY.Count, (4.2f, 2f));
+            return DataSetOf(lstXY);
+        }
+
+        private static LANRAVEXDataSet DataSetOf(List<(float, float)> lstXY)
+        {
             var xDataSet = new LANRAVEXDataSet();
             for (int i = 0; i < lstXY.Count; i++)
             {
@@ -99,8 +112,40 @@ namespace ProofsAndAlgorithms.Tests
                 Assert.Equal(lstExpected, xListTree.RangeQuery(new DataPointWrapper(xQuery), 1.5f).OrderBy(n => n));
                 Assert.Equal(lstExpected, xInsertTree.RangeQuery(new DataPointWrapper(xQuery), 1.5f).OrderBy(n => n));
             }
-            Assert.Equal(8, xListTree.GetNumberOfCorePoints(1.0, 3));
-            Assert.Equal(8, xInsertTree.GetNumberOfCorePoints(1.0, 3));
+        }
+
+        [Fact]
+        public void DetectOutlierKdTreeMarksBorderPointsAsDetectOutlierDoesInAnyOrder()
+        {
+            foreach (bool bEdgeFirst in new[] { true, false })
+            {
+                var xKdDataSet = GridWithAnEdgePoint(bEdgeFirst);
+                Assert.Equal("", ODUtils.DetectOutlierKdTree(1.5, 4, xKdDataSet, out var lstCore, out var lstNoise));
+                Assert.Equal(9, lstCore.Count);
+                Assert.Equal(new[] { (-6f, 4f), (9f, 9f) }, lstNoise.Select(p => (p.m_lstValue[0], p.m_lstValue[1])).OrderBy(t => t));
+
+                var xDataSet = GridWithAnEdgePoint(bEdgeFirst);
+                var lstDistance = new List<double>();
+                Assert.Equal("", ODUtils.CalculateDistances(xDataSet, 1.5, 4, ref lstDistance));
+                Assert.Equal("", ODUtils.DetectOutlier(xDataSet, 1.5f, 4));
+                Assert.Equal(Types(xDataSet), Types(xKdDataSet));
+                Assert.Equal(DataPointTypeEnum.BorderPoint, xKdDataSet.m_dicKeyDataPoint[bEdgeFirst ? 0 : 11].m_DataPointType);
+            }
+        }
+
+        [Fact]
+        public void GetNumberOfCorePointsCountsAsScanDatasetOnBothTrees()
+        {
+            var xScanTree = new KdTree();
+            GridWithAnEdgePoint(false).m_dicKeyDataPoint.Values.ToList().ForEach(xScanTree.InsertNode);
+            Assert.Equal("", xScanTree.ScanDataset(1.5, 4));
+            Assert.Equal(9, xScanTree.GetCorePoints().Count);
+
+            var xListTree = new KdTree(GridWithAnEdgePoint(false).m_dicKeyDataPoint.Values.Select(p => new DataPointWrapper(p)).ToList());
+            Assert.Equal(9, xListTree.GetNumberOfCorePoints(1.5, 4));
+            var xInsertTree = new KdTree();
+            GridWithAnEdgePoint(true).m_dicKeyDataPoint.Values.ToList().ForEach(xInsertTree.InsertNode);
+            Assert.Equal(9, xInsertTree.GetNumberOfCorePoints(1.5, 4));
         }
 
         // Points on a line at the given positions, distances between all pairs.

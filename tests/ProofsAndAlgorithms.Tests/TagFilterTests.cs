@@ -45,6 +45,20 @@ namespace ProofsAndAlgorithms.Tests
         }
 
         [Fact]
+        public void AnchorSlopeLaysOutEachSideByItsOwnBound()
+        {
+            var lstSeen = new List<char>();
+            foreach (var (fMin, fMax, fSlope) in new[] { (-40f, 10f, -20f), (-40f, 10f, -10f), (-40f, 10f, 5f), (-5f, 40f, -2.5f), (-5f, 40f, -0.5f), (-5f, 40f, 20f) })
+            {
+                var xAnchorSlope = new AnchorSlope(fMin, fMax);
+                Assert.Equal("", xAnchorSlope.Setup());
+                Assert.Equal("", xAnchorSlope.GetCharBySlope("Tag", 0, fSlope, out char cChar));
+                lstSeen.Add(cChar);
+            }
+            Assert.Equal("GJSGLS", new string(lstSeen.ToArray()));
+        }
+
+        [Fact]
         public void NormalizedTagValueFiltersWithinTheBandAndScalesAboveTheThreshold()
         {
             var lstValue = new List<float> { 10, 10.5f, 11.5f, 14, 13, 20 };

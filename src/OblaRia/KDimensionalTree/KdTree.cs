@@ -156,8 +156,7 @@ namespace OblaRia.KDimensionalTree
         }
 
         /// <summary>
-        /// A point counts as core only with more than minPts neighbours in range, while ScanDataset
-        /// requires at least minPts; the two counts can differ by one for the same data.
+        /// A point counts as core with at least minPts neighbours in range, as in ScanDataset.
         /// </summary>
         public int GetNumberOfCorePoints(double dEps, int minPts)
         {
@@ -172,7 +171,7 @@ namespace OblaRia.KDimensionalTree
                 // point itself.
                 this.Find_nearest_neighbours(point, dEps, dEpsSqrd, ref rangePoints);
 
-                if (rangePoints.Count > minPts)
+                if (rangePoints.Count >= minPts)
                 {
                     nRet++;
                     point.Point.m_DataPointType = DataPointTypeEnum.CorePoint;
@@ -367,9 +366,10 @@ namespace OblaRia.KDimensionalTree
                             //add border points to it's core point core_points.neighbors 
                             point.Neighbors.AddRange(rangePoints);
 
-                            //for each point in q, in Pi's Eps neighborhood
-                            foreach (var item in rangePoints)
+                            //for each point in q, in Pi's Eps neighborhood, then each one a reached core point adds
+                            for (int i = 0; i < point.Neighbors.Count; i++)
                             {
+                                var item = point.Neighbors[i];
                                 //if the point maked as noise then mark it as a border point
                                 if (item.Point.m_DataPointType == DataPointTypeEnum.Noise)
                                 {
@@ -382,8 +382,8 @@ namespace OblaRia.KDimensionalTree
                                     //add the unclassified point in current cluster
                                     item.Cluster = nClusterID;
 
-                                    // A second list is used so the outer rangePoints being
-                                    // enumerated is not changed during iteration.
+                                    // A second list holds this point's own neighbours; only the
+                                    // new ones join point.Neighbors.
                                     if (rangePointPrime.Count > 0)
                                     {
                                         rangePointPrime.Clear();
@@ -395,7 +395,7 @@ namespace OblaRia.KDimensionalTree
                                         break;
                                     }
                                     // Neighbours of a reached core point are added to the first
-                                    // core point's list but are not expanded further in this pass.
+                                    // core point's list, so this loop visits them in turn.
                                     if (rangePointPrime.Count >= minPts)
                                     {
                                         item.Point.m_DataPointType = DataPointTypeEnum.CorePoint;
@@ -404,6 +404,10 @@ namespace OblaRia.KDimensionalTree
                                                    .Where(neighbor => !point.Neighbors.Contains(neighbor) && neighbor != point)
                                                    .ToList();
                                         point.Neighbors.AddRange(toBeAdded);
+                                    }
+                                    else
+                                    {
+                                        item.Point.m_DataPointType = DataPointTypeEnum.BorderPoint;
                                     }
                                 }
                             }
