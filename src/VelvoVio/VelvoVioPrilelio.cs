@@ -42,9 +42,8 @@ namespace VelvoVio
             {
                 // z-normalize query once before processing the entire dataset
                 var normalizedQuery = zNormalize(query);
-                // The loop stops one short, so for 10 points and a query of 4 it yields windows
-                // starting at 0 to 5, leaving out the last one at 6.
-                for (int i = 0; i < dataLength - queryLength; i++)
+                // For 10 points and a query of 4 the windows start at 0 to 6.
+                for (int i = 0; i <= dataLength - queryLength; i++)
                 {
                     var sequence = data.slice(i, queryLength);
                     // A window with zero standard deviation normalises to an empty list, giving a
@@ -249,10 +248,12 @@ namespace VelvoVio
 
 
                 Console.WriteLine("");
-                Console.WriteLine("Retrieving top 40 motifs...");
-                GetTopKMotifs(dist104, 40, q_104.Count, out List<int> motif_104_idx, out List<double> motif104Dist);
-                GetTopKMotifs(dist105, 40, q_105.Count, out List<int> motif_105_idx, out List<double> motif105Dist);
-                GetTopKMotifs(dist101, 40, q_101.Count, out List<int> motif_101_idx, out List<double> motif101Dist);
+                Console.WriteLine($"Retrieving top {topK} motifs...");
+                GetTopKMotifs(dist104, topK, q_104.Count, out List<int> motif_104_idx, out List<double> motif104Dist);
+                GetTopKMotifs(dist105, topK, q_105.Count, out List<int> motif_105_idx, out List<double> motif105Dist);
+                GetTopKMotifs(dist101, topK, q_101.Count, out List<int> motif_101_idx, out List<double> motif101Dist);
+                motifStartIdx = motif_104_idx;
+                motifDistance = motif104Dist;
 
                 DumpDataToDisk(Path.Combine(dataDir, "motif104Idx.csv"), motif_104_idx);
                 DumpDataToDisk(Path.Combine(dataDir, "motif105Idx.csv"), motif_105_idx);
@@ -319,9 +320,10 @@ namespace VelvoVio
 
             while (true)
             {
-                // Variance is mean of squares minus square of mean, divided by the full window
-                // size even where the window has shrunk.
-                std[endIdx] = Math.Sqrt(windowDeltaSecond / windowSize - (windowDeltaFirst / windowSize) * (windowDeltaFirst / windowSize));
+                // Variance is mean of squares minus square of mean, over the endOfWindow + 1
+                // values of the window, which shrinks at the end.
+                int nInWindow = endOfWindow + 1;
+                std[endIdx] = Math.Sqrt(windowDeltaSecond / nInWindow - (windowDeltaFirst / nInWindow) * (windowDeltaFirst / nInWindow));
 
                 if (endIdx < S1.Length - windowSize)
                 {
@@ -482,8 +484,8 @@ namespace VelvoVio
 
             try
             {
-                // The last windowSize entries are left at 0 because the loop stops before them.
-                for (int i = 0; i < data.Count - windowSize; i++)
+                // The window shrinks over the last entries.
+                for (int i = 0; i < data.Count; i++)
                 {
                     if (data.Count < i + windowSize)
                     {

@@ -199,24 +199,23 @@ namespace VelvoVio
         }
 
         /// <summary>
-        /// Run-length encodes the string. Each letter is appended at the start of a new run, and
-        /// the count added is the length of the run that just ended. So the first letter and the
-        /// last run's count are never recorded. For example "aabbbc" gives "bc" with counts {2, 3}.
+        /// Run-length encodes the string. Each run's letter and length are added when the run
+        /// ends. For example "aabbbc" gives "abc" with counts {2, 3, 1}.
         /// </summary>
         public void CollectRepeatedLetters(string sLetters, out string sCollectedLetters, out List<int> lstRepeatCount)
         {
             StringBuilder sbCollectedLetters = new StringBuilder();
             lstRepeatCount = new List<int>();
             int iRepeatCount = 1;
-            for (int i = 1; i < sLetters.Length; i++)
+            for (int i = 1; i <= sLetters.Length; i++)
             {
-                if (sLetters[i] == sLetters[i - 1])
+                if (i < sLetters.Length && sLetters[i] == sLetters[i - 1])
                 {
                     iRepeatCount++;
                 }
                 else
                 {
-                    sbCollectedLetters.Append(sLetters[i]);
+                    sbCollectedLetters.Append(sLetters[i - 1]);
                     lstRepeatCount.Add(iRepeatCount);
                     iRepeatCount = 1;
                 }

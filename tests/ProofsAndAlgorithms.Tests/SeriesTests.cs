@@ -28,6 +28,15 @@ namespace ProofsAndAlgorithms.Tests
         }
 
         [Fact]
+        public void CalculateDistanceProfileFindsAQueryInTheLastWindow()
+        {
+            var lstData = new List<double> { 1, 3, 2, 5, 4, 6, 2, 8, 1, 7 };
+            Assert.Equal("", VelvoVioPrilelio.CalculateDistanceProfile(lstData, lstData.slice(6, 4), out List<double> lstDistance));
+            Assert.Equal(7, lstDistance.Count);
+            Assert.Equal(6, lstDistance.IndexOf(lstDistance.Min()));
+        }
+
+        [Fact]
         public void RunTimeSeariesPatternSearchWorksInTheFolderOfPATTERN_DATA_DIR()
         {
             string sDir = Directory.CreateTempSubdirectory().FullName;
@@ -35,10 +44,12 @@ namespace ProofsAndAlgorithms.Tests
             File.WriteAllLines(Path.Combine(sDir, "data.csv"), lstRows.Prepend("tag104,tag105,tag101"));
             Environment.SetEnvironmentVariable("PATTERN_DATA_DIR", sDir);
 
-            Assert.Equal("", VelvoVioPrilelio.RunTimeSeariesPatternSearch("data.csv", new[] { 50, 90 }, 4, out _, out _));
+            Assert.Equal("", VelvoVioPrilelio.RunTimeSeariesPatternSearch("data.csv", new[] { 50, 90 }, 4, out var lstStart, out var lstDistance));
 
-            var lstMotif = File.ReadLines(Path.Combine(sDir, "motif104Idx.csv")).Skip(1).Take(4).Select(int.Parse);
-            Assert.Equal(new[] { 150, 250, 350, 450 }, lstMotif.OrderBy(n => n));
+            Assert.Equal(new[] { 150, 250, 350, 450 }, lstStart.OrderBy(n => n));
+            Assert.Equal(lstStart, File.ReadLines(Path.Combine(sDir, "motif104Idx.csv")).Skip(1).Select(int.Parse));
+            Assert.Equal(lstDistance, File.ReadLines(Path.Combine(sDir, "motif104Distances.csv")).Skip(1).Select(double.Parse));
+            Assert.Equal(5, File.ReadLines(Path.Combine(sDir, "motif101Idx.csv")).Count());
         }
 
         [Fact]
@@ -55,7 +66,9 @@ namespace ProofsAndAlgorithms.Tests
         [Fact]
         public void PrilelioFiltersRemoveSpikesAndMeasureSpread()
         {
-            Assert.Equal(new double[] { 1, 1, 1, 0, 0, 0 }, VelvoVioPrilelio.ApplyMedianFilter(new double[] { 1, 9, 1, 1, 1, 1 }, 3));
+            // The windows shrink at the end of both filters.
+            Assert.Equal(new double[] { 5, 5, 5, 5, 5, 6, 6, 6, 6, 6 }, VelvoVioPrilelio.ApplyMedianFilter(new double[] { 5, 5, 5, 90, 5, 5, 6, 6, 6, 6 }, 3));
+            Assert.Equal(new double[] { 0, 0 }, VelvoVioPrilelio.ApplyMovingStd(new double[] { 2, 2, 2, 2, 9, 1, 9, 1, 4, 4 }, 3).Skip(8));
             // Full windows start at 0 to 3: over 1, 2, 3 the deviation is sqrt(2/3), over 2, 2, 2 it is 0.
             Assert.Equal(new[] { 0.8165, 0.4714, 0.4714, 0 }, VelvoVioPrilelio.ApplyMovingStd(new double[] { 1, 2, 3, 2, 2, 2 }, 3).Take(4).Select(d => Math.Round(d, 4)));
             Assert.Equal(new double[] { 10, -4, -1, -1 }, VelvoVioPrilelio.ApplyHarrDWTFilter(new double[] { 1, 2, 3, 4 }));
@@ -77,8 +90,10 @@ namespace ProofsAndAlgorithms.Tests
         {
             var xSeldenix = new VelvoVioSeldenix();
             xSeldenix.CollectRepeatedLetters("aabbbc", out string sLetters, out List<int> lstCount);
-            Assert.Equal("bc", sLetters);
-            Assert.Equal(new[] { 2, 3 }, lstCount);
+            Assert.Equal("abc", sLetters);
+            Assert.Equal(new[] { 2, 3, 1 }, lstCount);
+            xSeldenix.CollectRepeatedLetters("", out sLetters, out lstCount);
+            Assert.Equal(("", 0), (sLetters, lstCount.Count));
 
             xSeldenix.MedianFilter(new List<double> { 1, 1, 9, 1, 1 }, 3, out List<double> lstFiltered);
             Assert.Equal(new double[] { 1, 1, 1, 1, 1 }, lstFiltered);
