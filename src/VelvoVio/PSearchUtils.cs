@@ -1314,6 +1314,13 @@ namespace VelvoVio
                     lstCMatchEnd.Clear();
                     for (int i = 0; i < iParaCnt; i++)
                     {
+                        // Results that ended before the current minute, inside a merged span or
+                        // between two steps, are passed so the next one can still be reached.
+                        while (lstStartFromIdx[i] + 1 < lstPSResultList[i].Count &&
+                            lstPSResultList[i][lstStartFromIdx[i] + 1].EndTime < dtCurrentTime)
+                        {
+                            lstStartFromIdx[i]++;
+                        }
                         int iPreviousIdAddOneTmp = lstStartFromIdx[i];
                         int iNextIdTmp = iPreviousIdAddOneTmp + 1;
                         #region "dtCurrentTime是否在此匹配期间内"
@@ -1417,15 +1424,13 @@ namespace VelvoVio
                     iDeleteIdx = -1;
                     for (int i = lstPSResult.Count - 1; i >= 0; i--)
                     {
+                        // Removing from the end down leaves the lower indexes, still to be checked,
+                        // in place.
                         if (!hsIDOfRemainingMatch.Contains(i))
                         {
                             iDeleteIdx = i;
-                            break;
+                            lstPSResult.RemoveAt(iDeleteIdx);
                         }
-                    }
-                    if (iDeleteIdx >= 0)
-                    {
-                        lstPSResult.RemoveAt(iDeleteIdx);
                     }
                     iResultDestCnt = lstPSResult.Count;
                 } while (iResultDestCnt > hsIDOfRemainingMatch.Count);

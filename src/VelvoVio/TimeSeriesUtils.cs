@@ -198,9 +198,8 @@ namespace VelvoVio
                         idxNext += 1;
                     }
                     while (idxNext < lstValue.Count);
-                    // A section whose first good point is the last or second to last point leaves
-                    // no pair to fit.
-                    if (idxNext >= lstValue.Count - 1)
+                    // A section whose first good point is the last point leaves no pair to fit.
+                    if (idxNext >= lstValue.Count)
                         goto ExitProcedure;
                 }
 
@@ -209,7 +208,7 @@ namespace VelvoVio
                 if (lstQual[idxNext] == 1)
                 {
                     idxNext = idxNext + 1;
-                    if (idxNext == lstValue.Count - 1)
+                    if (idxNext == lstValue.Count)
                         goto ExitProcedure;
                     sErrorString = LinearIntrapolation(true, sTagName,
                         dLinearizationTolSQ, dSinglePointTol,
@@ -413,9 +412,10 @@ namespace VelvoVio
 
                 bFitSuccessfully = bHasSuccessFitFlag;
                 // Clamping happens only after the tolerance checks, so the checks use the
-                // unclamped slope.
+                // unclamped slope. The clamped line still passes through the mean point.
                 dK = Math.Min(dK, 600.0);
                 dK = Math.Max(dK, -600.0);
+                dB = (sumy - sumx * dK) / 2 / dCount;
             }
             catch (Exception ex)
             {

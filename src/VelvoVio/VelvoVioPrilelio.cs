@@ -46,8 +46,8 @@ namespace VelvoVio
                 for (int i = 0; i <= dataLength - queryLength; i++)
                 {
                     var sequence = data.slice(i, queryLength);
-                    // A window with zero standard deviation normalises to an empty list, giving a
-                    // distance of 0 for that window.
+                    // A window with zero standard deviation normalises to zeros, so it is far from
+                    // any query that is not flat.
                     var normalizedSeq = zNormalize(sequence);
                     var distance = GetEuclideanDistance(normalizedSeq, normalizedQuery);
                     distanceProfile.Add(distance);
@@ -112,10 +112,14 @@ namespace VelvoVio
                         }
                     }
 
+                    // When every entry left is NaN or 0, there is no motif left to add.
+                    if (minIndex == int.MaxValue)
+                    {
+                        break;
+                    }
+
                     // add to motif list
                     motifDistance.Add(minDistance);
-                    // When every entry is NaN or 0, this adds int.MaxValue with double.MaxValue,
-                    // and the exclusion call below then runs with that index.
                     motifStartIdx.Add(minIndex);
 
                     // exclude the trivial zone around the motif by excluding 1/2 of the length above or below it
@@ -154,14 +158,18 @@ namespace VelvoVio
                 List<double> tag101 = new List<double>();
                 // Line 0 is taken as a header; at most 19999 data lines are read, and lines that
                 // fail to split or parse are silently dropped.
-                for (int i = 1; i < 20000; i++)
+                for (int i = 1; i < Math.Min(data.Length, 20000); i++)
                 {
                     try
                     {
+                        // All three fields are parsed before any is added, so the lists stay aligned.
                         dataLines = data[i].Split(',');
-                        tag104.Add(double.Parse(dataLines[0].Trim()));
-                        tag105.Add(double.Parse(dataLines[1].Trim()));
-                        tag101.Add(double.Parse(dataLines[2].Trim()));
+                        double d104 = double.Parse(dataLines[0].Trim());
+                        double d105 = double.Parse(dataLines[1].Trim());
+                        double d101 = double.Parse(dataLines[2].Trim());
+                        tag104.Add(d104);
+                        tag105.Add(d105);
+                        tag101.Add(d101);
                     }
                     catch
                     {
@@ -184,7 +192,7 @@ namespace VelvoVio
                 // The window size for the moving deviation equals the query length, query[1] -
                 // query[0].
                 double[] tag_104_rols = ApplyMovingStd(tag104.ToArray(), query[1] - query[0]);
-                ApplyHarrDWTFilter(tag104.ToArray());
+                double[] tag_104_haar = ApplyHarrDWTFilter(tag104.ToArray());
                 var tag_104_processed = tag_104_rols;
 
                 DumpDataToDisk(Path.Combine(dataDir, "tag104Filtered.csv"), tag104_filtered.ToList());
@@ -211,8 +219,8 @@ namespace VelvoVio
 
                 using (StreamWriter writer = new StreamWriter(Path.Combine(dataDir, "tag_104_haar.csv")))
                 {
-                    writer.WriteLine("query");
-                    foreach (var item in query)
+                    writer.WriteLine("Tag_104");
+                    foreach (var item in tag_104_haar)
                     {
                         writer.WriteLine(item);
                     }
@@ -417,8 +425,7 @@ namespace VelvoVio
         {
             List<double> retVar = new List<double>();
 
-            // Empty input and constant input both give an empty list rather than a value per
-            // element.
+            // Empty input gives an empty list, and constant input a zero for each element.
             if (data.Count <= 0)
             {
                 return retVar;
@@ -429,7 +436,7 @@ namespace VelvoVio
 
             if (std == 0)
             {
-                return retVar;
+                return new List<double>(new double[data.Count]);
             }
 
             foreach (var x in data)

@@ -89,7 +89,7 @@ namespace VelvoVio
             //find index closest to value zero
             int idxOfZero = 0;
             // If every derivative is negative, idxOfZero stays 0, so the lower separator becomes
-            // the smallest value and the upper index lands at Count - Count/2.
+            // the smallest value and the upper index lands at Count/2.
             for (int i = 0; i < sValues.Count; i++)
             {
                 if (sValues[i] >= 0)
@@ -100,8 +100,8 @@ namespace VelvoVio
             }
             m_LowerSepValue = sValues[idxOfZero / 2];
             // Example: sorted {-4, -2, 1, 3, 5} gives idxOfZero 2, so the lower index is 1 (-2)
-            // and the upper index is 5 - 3/2 = 4 (5).
-            m_UpperSepValue = sValues[sValues.Count - (sValues.Count - idxOfZero) / 2];
+            // and the upper index is 2 + 3/2 = 3 (3).
+            m_UpperSepValue = sValues[idxOfZero + (sValues.Count - idxOfZero) / 2];
 
             Console.WriteLine(m_LowerSepValue);
             Console.WriteLine(m_UpperSepValue);
@@ -415,9 +415,8 @@ namespace VelvoVio
                         {
                             if (i == 0 || j == 0)
                             {
-                                // With one series of length 1, the last cell is infinity and so is
-                                // the returned distance.
-                                distances[j, i] = double.PositiveInfinity;
+                                // The first row and column add up their costs along the edge.
+                                distances[j, i] = (i == 0 ? distances[j - 1, i] : distances[j, i - 1]) + cost;
                             }
                             else
                             {
@@ -445,7 +444,7 @@ namespace VelvoVio
         }
         /// <summary>
         /// Computes the DTW distance between the z-normalised query and each z-normalised window of
-        /// length m. The window start runs up to n - m - 1, so the last possible window is skipped.
+        /// length m. The window start runs up to n - m, so the last window is scored too.
         /// When factor &lt; 1, starts whose int(i * factor) repeats reuse the previous distance
         /// instead of recomputing it.
         /// </summary>
@@ -460,8 +459,8 @@ namespace VelvoVio
             {
                 zNormalizedQuery = zNormalize(query);
                 var prevValue = -1;
-                // When n is m or less, the loop does not run and the profile stays empty.
-                for (int i = 0; i < n - m; i++)
+                // When n is less than m, the loop does not run and the profile stays empty.
+                for (int i = 0; i <= n - m; i++)
                 {
                     if (factor < 1)
                     {

@@ -75,6 +75,16 @@ namespace ProofsAndAlgorithms.Tests
                 new List<List<short>> { new List<short>(), new List<short>() }, new List<List<DateTime>> { lstTimes, lstTimes }));
 
             Assert.All(lstResultList, lst => Assert.Equal((dt0.AddHours(10), dt0.AddHours(13)), (Assert.Single(lst).StartTime, lst[0].EndTime)));
+
+            // The merge to 10-16 passes the second series' 13-14 and 15-15, which are dropped; it still meets 20-22.
+            lstResultList = new List<List<PSResult>>
+            {
+                new List<PSResult> { Result(10, 16), Result(20, 22) },
+                new List<PSResult> { Result(11, 12), Result(13, 14), Result(15, 15), Result(20, 21) }
+            };
+            Assert.Equal("", PSearchUtils.SetMatchStartEndTime(ref lstResultList,
+                new List<List<short>> { new List<short>(), new List<short>() }, new List<List<DateTime>> { lstTimes, lstTimes }));
+            Assert.All(lstResultList, lst => Assert.Equal(new[] { (10.0, 16.0), (20.0, 22.0) }, lst.Select(r => ((r.StartTime - dt0).TotalHours, (r.EndTime - dt0).TotalHours))));
         }
 
         [Fact]

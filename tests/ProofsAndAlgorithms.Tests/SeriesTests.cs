@@ -28,12 +28,17 @@ namespace ProofsAndAlgorithms.Tests
         }
 
         [Fact]
-        public void CalculateDistanceProfileFindsAQueryInTheLastWindow()
+        public void CalculateDistanceProfileFindsAQueryInTheLastWindowAndNotInAFlatOne()
         {
             var lstData = new List<double> { 1, 3, 2, 5, 4, 6, 2, 8, 1, 7 };
             Assert.Equal("", VelvoVioPrilelio.CalculateDistanceProfile(lstData, lstData.slice(6, 4), out List<double> lstDistance));
             Assert.Equal(7, lstDistance.Count);
             Assert.Equal(6, lstDistance.IndexOf(lstDistance.Min()));
+
+            // The flat window normalises to zeros, sqrt(3) away from the query.
+            Assert.Equal("", VelvoVioPrilelio.CalculateDistanceProfile(new List<double> { 0, 0, 0, 0, 1, 3, 2, 5 }, new List<double> { 1, 3, 2, 5 }, out lstDistance));
+            Assert.Equal(4, lstDistance.IndexOf(lstDistance.Min()));
+            Assert.Equal(Math.Sqrt(3), lstDistance[0], 1e-9);
         }
 
         [Fact]
@@ -83,6 +88,14 @@ namespace ProofsAndAlgorithms.Tests
             xSeldenix.CalculatePivotPoints(lstRaw, false);
             xSeldenix.ConvertSeriesToAlphabet(lstRaw, false, out string sAlphabet);
             Assert.Equal("bbbaecddd", sAlphabet);
+
+            // The upper separator is the median of the rises: 2 of 1, 2, 12, and 1 when it is the only one.
+            foreach (var (aryRaw, sExpected) in new[] { (new double[] { 0, -1, 0, 2, 14 }, "dbba"), (new double[] { 10, 8, 5, 6 }, "ddb") })
+            {
+                xSeldenix.CalculatePivotPoints(aryRaw.ToList(), false);
+                xSeldenix.ConvertSeriesToAlphabet(aryRaw.ToList(), false, out sAlphabet);
+                Assert.Equal(sExpected, sAlphabet);
+            }
         }
 
         [Fact]
@@ -110,6 +123,9 @@ namespace ProofsAndAlgorithms.Tests
             Assert.Equal(0, dDistance);
             Assert.Equal("", VelvoVioSeldenix.CalculateDTWTAM(aryDistances, out double dTAM));
             Assert.Equal(0, dTAM);
+            // The first column warps too: 0, 0, 1 matches 0, 1 exactly.
+            Assert.Equal("", VelvoVioSeldenix.CalculateDTW(new List<double> { 0, 0, 1 }, new List<double> { 0, 1 }, out _, out dDistance));
+            Assert.Equal(0, dDistance);
 
             var lstData = RepeatedShape(5).Take(60).ToList();
             Assert.Equal("", VelvoVioSeldenix.CalculateDistanceProfileDTW(lstData, lstData.slice(20, 8), 1, out List<double> lstProfile));

@@ -28,6 +28,25 @@ namespace ProofsAndAlgorithms.Tests
             Assert.All(new[] { 0, 1, 11, 12, 15, 16, 26, 27 }, i => Assert.Equal('M', lstChar[i]));
             Assert.All(Enumerable.Range(0, aryValue.Length).Where(i => i != 13), i => Assert.True(lstK[i] < 1e30f && lstB[i] < 1e30f));
             Assert.Equal(0.125f * 24, lstK[5], 0.01f);
+
+            // A last good point behind a section's first good point, or alone, still gets a line.
+            foreach (string sQual in new[] { "GGBGG", "GBGBG" })
+            {
+                var lstShort = sQual.Select((cQual, i) => new TagRawDataPoint
+                {
+                    TimeStamp = new DateTime(2024, 1, 1).AddHours(i), TheValue = i, Qual = cQual.ToString()
+                }).ToList();
+                Assert.Equal("", TimeSeriesUtils.FilterNoiseForATag("Tag", 0.001f, 0f, 0f, true, 1e-4, 3.0, lstShort,
+                    out _, out _, out _, out var lstShortK, out var lstShortB, out _));
+                Assert.True(lstShortK[4] < 1e30f && lstShortB[4] < 1e30f);
+            }
+
+            // One unit every two minutes is 720 a day: the slope is held at 600 and the line still meets the points' mean.
+            var lstX = Enumerable.Range(0, 5).Select(i => new DateTime(2024, 1, 1).AddMinutes(2 * i).ToOADate()).ToList();
+            double dK = 0, dB = 0;
+            Assert.Equal("", TimeSeriesUtils.LinearRegression(new List<double> { 0, 1, 2, 3, 4 }, lstX, 1, 3, ref dK, ref dB, out _, out _, out _));
+            Assert.Equal(600, dK);
+            Assert.Equal(2, dK * lstX.Average() + dB, 1e-6);
         }
 
         [Fact]
