@@ -133,13 +133,13 @@ namespace VelvoVio
             string sMethodResult = "";
             try
             {
-                bool IPerformedCalculation = false;
-                sMethodResult = xDataSet.CheckCalculateDistances(dEps, minPts, ref IPerformedCalculation);
+                bool bCalculate = false;
+                sMethodResult = xDataSet.CheckCalculateDistances(dEps, minPts, ref bCalculate);
                 if (sMethodResult.Length > 0)
                 {
                     goto EndOfMethod;
                 }
-                if (IPerformedCalculation == false)
+                if (bCalculate == false)
                 {
                     lstDistance = xDataSet.m_lstDistances;
                     goto EndOfMethod;

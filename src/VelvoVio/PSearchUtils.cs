@@ -389,39 +389,39 @@ namespace VelvoVio
             float fHorizontalScaleSimilariy, fVerticalScaleSimilariy, fQualitativeSimilarityEval, fQuantitativeSimilarityEval, fOverallSimilarityEval;
             // One best score is carried through both loops. An end position therefore has to beat
             // the best score found while moving the start.
-            float fBestMatchQualitativeSimilarity = fOverallSimilarity;
+            float fBestMatchOverallSimilarity = fOverallSimilarity;
             bool bSuccessful;
-            int idxStart;
-            int idxEnd = -1;
-            int idxPreMatchEnd;
+            int idxFarBound;
+            int idxTrial = -1;
+            int idxNearBound;
             try
             {
                 // 微调匹配头
-                idxPreMatchEnd = idxStartBestMatch;
+                idxNearBound = idxStartBestMatch;
                 // The far bound for the start lies 100 match lengths to the left. It is then
                 // clamped to idxLowerLimit and to 0. Example: a match from 500 to 510 gives a
                 // bound of -500, which is clamped to the limit.
-                idxStart = idxStartBestMatch - 100 * (idxEndBestMatch - idxStartBestMatch);
-                if (idxStart < idxLowerLimit) idxStart = idxLowerLimit;
-                if (idxStart < 0) idxStart = 0;
+                idxFarBound = idxStartBestMatch - 100 * (idxEndBestMatch - idxStartBestMatch);
+                if (idxFarBound < idxLowerLimit) idxFarBound = idxLowerLimit;
+                if (idxFarBound < 0) idxFarBound = 0;
                 bool bChange = false;
                 while (true)
                 {
-                    if (idxStart == idxPreMatchEnd)
+                    if (idxFarBound == idxNearBound)
                     {
                         break;
                     }
                     // When the two bounds are adjacent, the far bound itself is tried. This lets
                     // the search end on it.
-                    if (idxPreMatchEnd == idxStart + 1)
+                    if (idxNearBound == idxFarBound + 1)
                     {
-                        idxEnd = idxStart;
+                        idxTrial = idxFarBound;
                     }
                     else
                     {
                         // This is the midpoint between the far bound and the nearest accepted
                         // start.
-                        idxEnd = idxStart + (idxPreMatchEnd - idxStart) / 2;
+                        idxTrial = idxFarBound + (idxNearBound - idxFarBound) / 2;
                     }
                     // The value is reset because EvaluateMatch recomputes it through a ref
                     // parameter. A stale value from the previous iteration would be reported
@@ -439,7 +439,7 @@ namespace VelvoVio
                         idxEndPattern,
                         fPatternFlexibility,
                         fMaxSearchRange,
-                        idxEnd,
+                        idxTrial,
                         idxEndBestMatch,
                         true,
                         fWeightHorezontal,
@@ -463,9 +463,9 @@ namespace VelvoVio
                     }
                     if (bSuccessful && fOverallSimilarityEval >= fOverallSimilarity)
                     {
-                        if (fOverallSimilarityEval > fBestMatchQualitativeSimilarity)
+                        if (fOverallSimilarityEval > fBestMatchOverallSimilarity)
                         {
-                            fBestMatchQualitativeSimilarity = fOverallSimilarityEval;
+                            fBestMatchOverallSimilarity = fOverallSimilarityEval;
                             bChange = true;
 
                             fHorizontalScaleSimilarityTmp = fHorizontalScaleSimilariy;
@@ -473,25 +473,25 @@ namespace VelvoVio
                             fQualitativeSimilarityTmp = fQualitativeSimilarityEval;
                             fQuantitativeSimilarityTmp = fQuantitativeSimilarityEval;
                             fOverallSimilarityTmp = fOverallSimilarityEval;
-                            idxStartBestMatchTmp = idxEnd;
+                            idxStartBestMatchTmp = idxTrial;
                         }
-                        if (idxEnd == idxStart)
+                        if (idxTrial == idxFarBound)
                         {
                             break;
                         }
                         // On success the accepted position becomes the near bound, so the next try
                         // lies further out.
-                        idxPreMatchEnd = idxEnd;
+                        idxNearBound = idxTrial;
                     }
                     else
                     {
-                        if (idxEnd == idxStart)
+                        if (idxTrial == idxFarBound)
                         {
                             break;
                         }
                         // On failure the far bound is pulled in to the failed position, so the
                         // next try lies closer to the current match.
-                        idxStart = idxEnd;
+                        idxFarBound = idxTrial;
                     }
                 }
                 if (bChange)
@@ -505,28 +505,28 @@ namespace VelvoVio
                 }
 
                 // 微调匹配尾
-                idxPreMatchEnd = idxEndBestMatch;
+                idxNearBound = idxEndBestMatch;
                 // The far bound for the end lies 100 match lengths to the right. It uses the start
                 // that may have just been refined, and it is clamped to the last sample.
-                idxStart = idxEndBestMatch + 100 * (idxEndBestMatch - idxStartBestMatch);
-                if (idxStart >= lstDateTime.Count) idxStart = lstDateTime.Count - 1;
+                idxFarBound = idxEndBestMatch + 100 * (idxEndBestMatch - idxStartBestMatch);
+                if (idxFarBound >= lstDateTime.Count) idxFarBound = lstDateTime.Count - 1;
 
                 bChange = false;
                 while (true)
                 {
-                    if (idxStart == idxPreMatchEnd)
+                    if (idxFarBound == idxNearBound)
                     {
                         break;
                     }
                     // When the two bounds are adjacent, the far bound is tried directly. The
                     // halving mirrors the search for the start.
-                    if (idxStart == idxPreMatchEnd + 1)
+                    if (idxFarBound == idxNearBound + 1)
                     {
-                        idxEnd = idxStart;
+                        idxTrial = idxFarBound;
                     }
                     else
                     {
-                        idxEnd = idxPreMatchEnd + (idxStart - idxPreMatchEnd) / 2;
+                        idxTrial = idxNearBound + (idxFarBound - idxNearBound) / 2;
                     }
                     fQualitativeSimilarityEval = -1e35f;
                     sError = EvaluateMatch(
@@ -542,7 +542,7 @@ namespace VelvoVio
                         fPatternFlexibility,
                         fMaxSearchRange,
                         idxStartBestMatch,
-                        idxEnd,
+                        idxTrial,
                         true,
                         fWeightHorezontal,
                         fWeightVertical,
@@ -566,9 +566,9 @@ namespace VelvoVio
 
                     if (bSuccessful && fOverallSimilarityEval >= fOverallSimilarity)
                     {
-                        if (fOverallSimilarityEval > fBestMatchQualitativeSimilarity)
+                        if (fOverallSimilarityEval > fBestMatchOverallSimilarity)
                         {
-                            fBestMatchQualitativeSimilarity = fOverallSimilarityEval;
+                            fBestMatchOverallSimilarity = fOverallSimilarityEval;
                             bChange = true;
 
                             fHorizontalScaleSimilarityTmp = fHorizontalScaleSimilariy;
@@ -576,21 +576,21 @@ namespace VelvoVio
                             fQualitativeSimilarityTmp = fQualitativeSimilarityEval;
                             fQuantitativeSimilarityTmp = fQuantitativeSimilarityEval;
                             fOverallSimilarityTmp = fOverallSimilarityEval;
-                            idxEndBestMatchTmp = idxEnd;
+                            idxEndBestMatchTmp = idxTrial;
                         }
-                        if (idxEnd == idxStart)
+                        if (idxTrial == idxFarBound)
                         {
                             break;
                         }
-                        idxPreMatchEnd = idxEnd;
+                        idxNearBound = idxTrial;
                     }
                     else
                     {
-                        if (idxEnd == idxStart)
+                        if (idxTrial == idxFarBound)
                         {
                             break;
                         }
-                        idxStart = idxEnd;
+                        idxFarBound = idxTrial;
                     }
                 }
                 if (bChange)
@@ -1321,14 +1321,14 @@ namespace VelvoVio
                         {
                             lstStartFromIdx[i]++;
                         }
-                        int iPreviousIdAddOneTmp = lstStartFromIdx[i];
-                        int iNextIdTmp = iPreviousIdAddOneTmp + 1;
+                        int iLatestIdTmp = lstStartFromIdx[i];
+                        int iNextIdTmp = iLatestIdTmp + 1;
                         #region "dtCurrentTime是否在此匹配期间内"
                         sError = IsInMatch(dtCurrentTime,
                                         lstPSResultList[i],
                                         lstQualList[i],
                                         lstDateTimeList[i],
-                                        iPreviousIdAddOneTmp,
+                                        iLatestIdTmp,
                                         iNextIdTmp,
                                         out bIsInMatchTmp,
                                         out iNextId);

@@ -178,7 +178,7 @@ namespace VelvoVio
             int nListCnt;
 
             bool bIsValidFit = false;
-            bool bHasGoodPointInBetweenForTest = false;
+            bool bHasBadPointInBetweenForTest = false;
 
             try
             {
@@ -248,7 +248,7 @@ namespace VelvoVio
         
                     lstLocalTime.Clear();
                     lstLocalValue.Clear();
-                    bHasGoodPointInBetweenForTest = false;
+                    bHasBadPointInBetweenForTest = false;
                     // Reading j = i + 1 relies on i stopping at Count - 2. The valid-fit branch
                     // always exits when i equals nListCnt - 2.
                     for (int j = idxNext - 1; j <= i + 1; j++)
@@ -258,7 +258,7 @@ namespace VelvoVio
                         // against the Good point caculated by other good points before or after this point
                         if (lstQual[j] == 1)
                         {
-                            bHasGoodPointInBetweenForTest = true;
+                            bHasBadPointInBetweenForTest = true;
                             break;
                         }
 
@@ -267,7 +267,7 @@ namespace VelvoVio
                     }
 
                     bIsValidFit = false;
-                    if (bHasGoodPointInBetweenForTest == false)
+                    if (bHasBadPointInBetweenForTest == false)
                     {
                         sErrorString = LinearRegression(lstLocalValue, lstLocalTime,
                             dLinearizationTolSQ, dSinglePointTol,
@@ -309,7 +309,7 @@ namespace VelvoVio
                 // not connected to the previous Regression Line
                 // A new linear regression for those points has to be identified
                 sErrorString = LinearIntrapolation(
-                    bHasGoodPointInBetweenForTest, sTagName,
+                    bHasBadPointInBetweenForTest, sTagName,
                     dLinearizationTolSQ, dSinglePointTol,
                     ref idxNext, lstTimestamp, lstTimeInDouble, lstValue, lstQual,
                     ref lstK, ref lstB);
@@ -387,7 +387,7 @@ namespace VelvoVio
                 }
 
                 dLinearErr /= nCount;
-                double dLinearErrSQ = Math.Sqrt(dLinearErr);
+                double dRootMeanSquareErr = Math.Sqrt(dLinearErr);
 
 
                 if (dLinearErr > dLinearizationTolSQ)
@@ -397,10 +397,10 @@ namespace VelvoVio
                 }
 
                 bool bHasSuccessFitFlag = true;
-                // dLinearErrSQ is the root of the mean squared error, so this product equals
+                // The root times itself is the mean squared error again, so the limit is
                 // dSinglePointTol² times the mean squared error. For example, with a tolerance of
                 // 3 and a mean squared error of 0.04, the limit is 0.36.
-                double dSinglePointDistLimitSQ = dSinglePointTol * dSinglePointTol * dLinearErrSQ * dLinearErrSQ;
+                double dSinglePointDistLimitSQ = dSinglePointTol * dSinglePointTol * dRootMeanSquareErr * dRootMeanSquareErr;
                 for (int i = 0; i < lstX.Count; i++)
                 {
                     if (lstTempDistanceSQ[i] > dSinglePointDistLimitSQ)

@@ -152,7 +152,7 @@ namespace VelvoVio
                 Console.WriteLine("Loading data ...");
                 string dataDir = Environment.GetEnvironmentVariable("PATTERN_DATA_DIR") ?? @"C:\PatternRecognitionWork\Hybrid Modeling Data Services_Anomaly Pattern Discovery\Notebooks\data\";
                 string[] data = File.ReadLines(Path.Combine(dataDir, dataFileName)).ToArray();
-                string[] dataLines;
+                string[] dataFields;
                 List<double> tag104 = new List<double>();
                 List<double> tag105 = new List<double>();
                 List<double> tag101 = new List<double>();
@@ -163,10 +163,10 @@ namespace VelvoVio
                     try
                     {
                         // All three fields are parsed before any is added, so the lists stay aligned.
-                        dataLines = data[i].Split(',');
-                        double d104 = double.Parse(dataLines[0].Trim());
-                        double d105 = double.Parse(dataLines[1].Trim());
-                        double d101 = double.Parse(dataLines[2].Trim());
+                        dataFields = data[i].Split(',');
+                        double d104 = double.Parse(dataFields[0].Trim());
+                        double d105 = double.Parse(dataFields[1].Trim());
+                        double d101 = double.Parse(dataFields[2].Trim());
                         tag104.Add(d104);
                         tag105.Add(d105);
                         tag101.Add(d101);

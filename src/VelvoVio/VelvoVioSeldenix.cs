@@ -85,23 +85,23 @@ namespace VelvoVio
                 ScaleTimeSeriesData(m_Derivatives, out m_Derivatives);
             }
             //sort the values in an ascending order
-            List<double> sValues = m_Derivatives.OrderBy(i => i).ToList();
+            List<double> lstSortedValues = m_Derivatives.OrderBy(i => i).ToList();
             //find index closest to value zero
             int idxOfZero = 0;
             // If every derivative is negative, idxOfZero stays 0, so the lower separator becomes
             // the smallest value and the upper index lands at Count/2.
-            for (int i = 0; i < sValues.Count; i++)
+            for (int i = 0; i < lstSortedValues.Count; i++)
             {
-                if (sValues[i] >= 0)
+                if (lstSortedValues[i] >= 0)
                 {
                     idxOfZero = i;
                     break;
                 }
             }
-            m_LowerSepValue = sValues[idxOfZero / 2];
+            m_LowerSepValue = lstSortedValues[idxOfZero / 2];
             // Example: sorted {-4, -2, 1, 3, 5} gives idxOfZero 2, so the lower index is 1 (-2)
             // and the upper index is 2 + 3/2 = 3 (3).
-            m_UpperSepValue = sValues[idxOfZero + (sValues.Count - idxOfZero) / 2];
+            m_UpperSepValue = lstSortedValues[idxOfZero + (lstSortedValues.Count - idxOfZero) / 2];
 
             Console.WriteLine(m_LowerSepValue);
             Console.WriteLine(m_UpperSepValue);

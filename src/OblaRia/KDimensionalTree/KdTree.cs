@@ -66,8 +66,8 @@ namespace OblaRia.KDimensionalTree
 
             // Sort point list and choose median as pivot element
             _points = points.OrderBy(i => i.Point.m_lstValue[depth]).ToList();
-            int axis = _points.Count / 2;
-            var pivot = _points[axis];
+            int median = _points.Count / 2;
+            var pivot = _points[median];
 
             // The pivot becomes the root, then every other point goes in through InsertNode,
             // which also puts each point in _points once.
