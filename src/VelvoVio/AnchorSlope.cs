@@ -124,7 +124,7 @@ namespace VelvoVio
                 float fStepInSlopeSize = fSlopeMax / 11.5f;
                 float fNegativeStepInSlopeSize = -fSlopeMin / 11.5f;
 
-                int iASChar = (int)'M';
+                int iASChar = 'M';
                 m_PositiveChar.Add((char)iASChar);
                 m_PositiveValue.Add(0);
                 m_PositiveChar.Add((char)(iASChar + 1));
@@ -166,7 +166,7 @@ namespace VelvoVio
         public string GetCharBySlope(string sTagName, int iIndex, float fSlope, out char cChar)
         {
             string sMethodResult = "";
-            int iASChar = (int)'M';
+            int iASChar = 'M';
             cChar = (char)iASChar;
             try
             {

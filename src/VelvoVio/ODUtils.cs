@@ -150,7 +150,6 @@ namespace VelvoVio
                 float fDistance;
                 string sKey = "";
                 string sReversedKey = "";
-                int minPointsCount = 0;
                 foreach (var pivotDp in xDataSet.m_dicKeyDataPoint)
                 {
                     //I could use inner loop considering (i !=j) but still i need to calculate for j according to its i index so the number of
@@ -171,19 +170,6 @@ namespace VelvoVio
                         if (sMethodResult != "")
                             goto EndOfMethod;
                         lstDistance.Add(fDistance);
-
-                        if (fDistance <= dEps)
-                        {
-                            // minPointsCount is updated here but nothing in this method reads it.
-                            if (minPointsCount <= minPts )
-                            {
-                                minPointsCount++;
-                            }
-                            else
-                            {
-                                minPointsCount = 0;
-                            }
-                        }
 
                         if (!pivotDp.Value.m_dicFKeyDistance.ContainsKey(dp.Key))
                             pivotDp.Value.m_dicFKeyDistance.Add(dp.Key, fDistance);

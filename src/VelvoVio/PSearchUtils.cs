@@ -115,7 +115,7 @@ namespace VelvoVio
             string sError = "";
             try
             {
-                int asc1 = (int)'A';
+                int asc1 = 'A';
                 for (int i = 0; i < 26; i++)
                 {
                     string sC = ((char)(asc1 + i)).ToString();
@@ -936,7 +936,7 @@ namespace VelvoVio
                     iDt = Math.Abs(aSample[i] - aPattern[i]);
                     iDiff += iDt;
                 }
-                fDiffPerChar = (float)iDiff / (float)(aPattern.Length);
+                fDiffPerChar = (float)iDiff / aPattern.Length;
 
             }
             catch (System.Exception ex)     // 封装exception
@@ -1050,12 +1050,12 @@ namespace VelvoVio
                 // The value range is scored the same way. Example: ranges of 8 and 10 give 0.8.
                 if (fVerticalRangeOfPattern >= fVerticalRangeOfBestMatch)
                 {
-                    fVerticalScaleSimilarity = (float)(fVerticalRangeOfBestMatch/fVerticalRangeOfPattern);
+                    fVerticalScaleSimilarity = fVerticalRangeOfBestMatch/fVerticalRangeOfPattern;
                     bPatternHigher = false;
                 }
                 else
                 {
-                    fVerticalScaleSimilarity = (float)(fVerticalRangeOfPattern/fVerticalRangeOfBestMatch);
+                    fVerticalScaleSimilarity = fVerticalRangeOfPattern/fVerticalRangeOfBestMatch;
                     // This flag is true when the candidate's value range is larger.
                     bPatternHigher = true;
                 }
@@ -1305,10 +1305,8 @@ namespace VelvoVio
                     lstPSResultIncluded.Add(new HashSet<int>());
                 }
 
-                int iDay = -1;
                 do
                 {
-                    iDay++;
                     bIsInMatch = true;
                     lstCMatchStart.Clear();
                     lstCMatchEnd.Clear();
@@ -1418,18 +1416,15 @@ namespace VelvoVio
             try
             {
                 int iResultDestCnt;
-                int iDeleteIdx;
                 do
                 {
-                    iDeleteIdx = -1;
                     for (int i = lstPSResult.Count - 1; i >= 0; i--)
                     {
                         // Removing from the end down leaves the lower indexes, still to be checked,
                         // in place.
                         if (!hsIDOfRemainingMatch.Contains(i))
                         {
-                            iDeleteIdx = i;
-                            lstPSResult.RemoveAt(iDeleteIdx);
+                            lstPSResult.RemoveAt(i);
                         }
                     }
                     iResultDestCnt = lstPSResult.Count;

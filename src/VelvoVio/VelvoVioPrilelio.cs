@@ -288,7 +288,7 @@ namespace VelvoVio
         /// </summary>
         private static void DumpDataToDisk<T>(string fileName, List<T> data)
         {
-            using (StreamWriter writer = new StreamWriter(Path.Combine(fileName)))
+            using (StreamWriter writer = new StreamWriter(fileName))
             {
                 writer.WriteLine(Path.GetFileNameWithoutExtension(fileName));
                 foreach (var item in data)
@@ -525,7 +525,7 @@ namespace VelvoVio
             // takes index 1.
             List<double> temp = data.ToList();
             temp.Sort();
-            int medianIndex = (int)Math.Floor((data.Count) / 2.0);
+            int medianIndex = data.Count / 2;
             return temp[medianIndex];
         }
 

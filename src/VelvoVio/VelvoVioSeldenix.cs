@@ -299,7 +299,7 @@ namespace VelvoVio
         {
             double dStep = dRange / (iNumberOfPoints - 1);
             lstPoints = new List<double>();
-            lstPoints.Add((double)0);
+            lstPoints.Add(0);
             for (int i = 1; i < iNumberOfPoints - 1; i++)
             {
                 lstPoints.Add(i * dStep);
@@ -549,11 +549,9 @@ namespace VelvoVio
                 temp[i] = diff * diff;
             }
 
-            var sum = 0.0;
-            sum = temp.Sum();
+            var sum = temp.Sum();
 
-            var result = Math.Sqrt(sum / (count - 1));
-            return result;
+            return Math.Sqrt(sum / (count - 1));
         }
 
         static double GetMean(IList<double> data)
