@@ -7,7 +7,7 @@ namespace LANRAVEXUtils
     public class NumericalUtils
     {
         // Marks a value that one side has no sample for.
-        private const float m_fMissingValue = 1e35f;
+        public const float m_fMissingValue = 1e35f;
 
         /// <summary>
         /// Fills the missing values of each side separately: a missing value becomes the

@@ -991,10 +991,10 @@ namespace VelvoVio
             bSuccessful = false;
             try
             {
-                // The 1e35 value marks a time at which one side has no sample of its own. Those
-                // entries are passed to NumericalUtils.CalculateMissingValues before any area is
+                // The missing value marks a time at which one side has no sample of its own. Those
+                // entries are filled by NumericalUtils.CalculateMissingValues before any area is
                 // taken.
-                float fPlaceholder = 1e35f;
+                float fPlaceholder = NumericalUtils.m_fMissingValue;
                 // 若bReEvaluateQualitativeSimilarity为真，则重新计算趋势相似度
                 if (bReEvaluateQualitativeSimilarity)
                 {
