@@ -9,7 +9,7 @@ namespace LANRAVEXUtils
     public class ArrayUtils
     {
         /// <summary>
-        /// The values one a line, in the invariant culture.
+        /// The values one to a line, in the invariant culture.
         /// </summary>
         public static string FloatListToFilecontent(List<float> lstValue, out string sContent)
         {

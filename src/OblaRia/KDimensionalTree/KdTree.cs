@@ -366,7 +366,7 @@ namespace OblaRia.KDimensionalTree
                             //add border points to it's core point core_points.neighbors 
                             point.Neighbors.AddRange(rangePoints);
 
-                            //for each point in q, in Pi's Eps neighborhood, then each one a reached core point adds
+                            //for each point in q, in Pi's Eps neighborhood, and each one that a reached core point adds
                             for (int i = 0; i < point.Neighbors.Count; i++)
                             {
                                 var item = point.Neighbors[i];
