@@ -1415,20 +1415,15 @@ namespace VelvoVio
             string sError = "";
             try
             {
-                int iResultDestCnt;
-                do
+                for (int i = lstPSResult.Count - 1; i >= 0; i--)
                 {
-                    for (int i = lstPSResult.Count - 1; i >= 0; i--)
+                    // Removing from the end down leaves the lower indexes, still to be checked,
+                    // in place, so one pass removes every unmatched result.
+                    if (!hsIDOfRemainingMatch.Contains(i))
                     {
-                        // Removing from the end down leaves the lower indexes, still to be checked,
-                        // in place.
-                        if (!hsIDOfRemainingMatch.Contains(i))
-                        {
-                            lstPSResult.RemoveAt(i);
-                        }
+                        lstPSResult.RemoveAt(i);
                     }
-                    iResultDestCnt = lstPSResult.Count;
-                } while (iResultDestCnt > hsIDOfRemainingMatch.Count);
+                }
             }
             catch (System.Exception ex)     // 封装exception
             {
